@@ -78,7 +78,6 @@ namespace SyroVia
             }
             File.Delete(path);
         }
-    
 
         [Theory]
         [InlineData(true, 200, true)]
@@ -96,7 +95,6 @@ namespace SyroVia
             }
             File.Delete(path);
         }
-    
 
         [Fact]
         public void PaletteMapsFewColoursExactlyAndManyToTheNearest()
