@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -23,6 +24,7 @@ namespace SyroVia
         Button Btn(Control c, string text) { return GifTests.All(c).OfType<Button>().First(b => b.Text.StartsWith(text)); }
         string Info() { return GifTests.All(f).OfType<Label>().Last(l => l.Dock == DockStyle.Bottom).Text; }
         static RecForm Bar() { return Application.OpenForms.OfType<RecForm>().SingleOrDefault(); }
+        static void Until(Func<bool> c) { for (int i = 0; i < 50 && !c(); i++) GifTests.Pump(100); }
 
         // The picker is modal, so what the user does in it is queued on a timer before it opens.
         static void InPicker(Action<PickForm> a)
@@ -155,7 +157,7 @@ namespace SyroVia
                 int keep = dup(1);
                 dup2((int)fs.SafeFileHandle.DangerousGetHandle(), 1);
                 Btn(f, "📂 フォルダで見る").PerformClick();
-                for (int i = 0; i < 50 && new FileInfo(log).Length == 0; i++) GifTests.Pump(100);
+                Until(() => new FileInfo(log).Length > 0);
                 dup2(keep, 1);
             }
             Assert.Equal("explorer /select," + path, File.ReadAllText(log).Trim());
@@ -188,13 +190,15 @@ namespace SyroVia
         [Fact]
         public void HotKeyStartsAPickAndThenStopsAndSaves()
         {
-            var wndProc = typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
-            Action hotKey = () => wndProc.Invoke(f, new object[] { Message.Create(f.Handle, 0x0312, (IntPtr)1, IntPtr.Zero) });
+            // Ctrl+Alt+G is pressed through X, as a user would, so it passes through RegisterHotKey.
+            Action press = () => Process.Start("xdotool", "key ctrl+alt+g");
             InPicker(p => Drag(p, 200, 150, 101, 57));
-            hotKey();
-            GifTests.Pump(500);
+            press();
+            Until(() => Bar() != null);
             Assert.NotNull(Bar());
-            hotKey();
+            GifTests.Pump(300);
+            press();
+            Until(() => Bar() == null);
             Assert.Null(Bar());
             Assert.StartsWith("保存しました", Info());
             Btn(f, "🗑 消す").PerformClick();
