@@ -63,6 +63,11 @@ static void *hotkeys(void *arg)
 {
     XEvent e, m = { 0 };
     int held = 0;
+    /* Mono's X11 driver takes this ClientMessage as a message posted to the window. */
+    m.xclient.type = ClientMessage;
+    m.xclient.message_type = XInternAtom(hk, "_SWF_PostMessageAtom", False);
+    m.xclient.format = 32;
+    m.xclient.data.l[1] = 0x0312;
     for (;;)
     {
         XNextEvent(hk, &e);
@@ -70,12 +75,8 @@ static void *hotkeys(void *arg)
         if (e.type == KeyRelease) held = 0;
         if (e.type != KeyPress || (held && norepeat)) continue;
         held = 1;
-        /* Mono's X11 driver takes this ClientMessage as a message posted to the window. */
-        m.xclient.type = ClientMessage;
         m.xclient.window = to;
-        m.xclient.message_type = XInternAtom(hk, "_SWF_PostMessageAtom", False);
-        m.xclient.format = 32;
-        m.xclient.data.l[0] = to; m.xclient.data.l[1] = 0x0312; m.xclient.data.l[2] = hid; m.xclient.data.l[3] = 0;
+        m.xclient.data.l[0] = to; m.xclient.data.l[2] = hid;
         XSendEvent(hk, to, False, 0, &m);
         XFlush(hk);
     }
