@@ -289,7 +289,7 @@ namespace SyroVia
             info.Text = "「範囲を選んで録画」→ 録画したい所をドラッグ → 終わったら「止めて保存」";
             tick.Tick += (s, e) =>
             {
-                if (rec != null) rf.Info.Text = (rec.Paused ? "⏸ " : "● ") + rec.Elapsed.ToString("m\\:ss") + "　" + rec.Frames + "コマ　" + Size(rec.Bytes);
+                if (rec != null) rf.Info.Text = (rec.Paused ? "⏸ " : "● ") + rec.Elapsed.ToString("m\\:ss") + "　" + rec.Frames + "コマ　" + SizeText(rec.Bytes);
             };
             rf = null;
         }
@@ -353,7 +353,7 @@ namespace SyroVia
             // therefore disposes the preview before deleting the file.
             var old = view.Image; view.Image = Image.FromFile(lastFile); if (old != null) old.Dispose();
             after.Visible = true;
-            info.Text = "保存しました: " + Path.GetFileName(lastFile) + "（" + r.Elapsed.ToString("m\\:ss") + "・" + r.Frames + "コマ・" + Size(new FileInfo(lastFile).Length) + "）";
+            info.Text = "保存しました: " + Path.GetFileName(lastFile) + "（" + r.Elapsed.ToString("m\\:ss") + "・" + r.Frames + "コマ・" + SizeText(new FileInfo(lastFile).Length) + "）";
             Program.Trim();
         }
 
@@ -361,7 +361,7 @@ namespace SyroVia
         /// Sizes from 1 MiB up are shown in MB with one decimal, smaller ones in whole KB; 1536000
         /// bytes shows as 1.5 MB.
         /// </summary>
-        private static string Size(long n) { return n >= 1048576 ? (n / 1048576.0).ToString("0.0") + " MB" : (n / 1024.0).ToString("0") + " KB"; }
+        private static string SizeText(long n) { return n >= 1048576 ? (n / 1048576.0).ToString("0.0") + " MB" : (n / 1024.0).ToString("0") + " KB"; }
         private static void Open(string u) { try { Process.Start(u); } catch { } }
 
         protected override void WndProc(ref Message m)
