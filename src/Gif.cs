@@ -153,7 +153,7 @@ namespace SyroVia
                     var px = new int[r.Width * r.Height];
                     var idx = new byte[px.Length];
                     var sw = System.Diagnostics.Stopwatch.StartNew();
-                    long due = 0, unit = 0, pausedAt = 0;
+                    long due = 0, last = 0, pausedAt = 0;
                     int want = 1000 / fps;
                     int nframes = 0;
                     // Recording also ends on its own after ten minutes of wall time, counted from
@@ -165,7 +165,7 @@ namespace SyroVia
                         // After a pause, both the next due time and the previous frame's time are
                         // shifted by the paused span, so the pause is neither caught up with a
                         // burst of frames nor counted into the next frame's delay.
-                        if (pausedAt > 0) { due += now - pausedAt; unit += now - pausedAt; pausedAt = 0; }
+                        if (pausedAt > 0) { due += now - pausedAt; last += now - pausedAt; pausedAt = 0; }
                         if (now < due) { Thread.Sleep((int)Math.Min(20, due - now)); continue; }
                         g.CopyFromScreen(r.Location, Point.Empty, r.Size, CopyPixelOperation.SourceCopy);
                         if (cursor) DrawCursor(g);
@@ -187,8 +187,8 @@ namespace SyroVia
                         // GIF delays are in hundredths of a second, so milliseconds are divided by
                         // 10; for example 97 ms becomes 10. The floor of 2 keeps very short delays
                         // from being stretched by viewers that treat tiny values as slow.
-                        int delay = Math.Max(2, (int)Math.Round((now - unit) / 10.0));
-                        unit = now;
+                        int delay = Math.Max(2, (int)Math.Round((now - last) / 10.0));
+                        last = now;
                         // The first frame has no previous capture to measure from, so it gets the
                         // nominal interval; at 10 fps that is 1000 / 10 / 10 = 10 hundredths.
                         gif.Add(idx, nframes == 0 ? want / 10 : delay);
