@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Drawing;
@@ -152,10 +151,9 @@ namespace SyroVia
                     Func<int, byte> map = null;
                     var px = new int[r.Width * r.Height];
                     var idx = new byte[px.Length];
-                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    var sw = Stopwatch.StartNew();
                     long due = 0, last = 0, pausedAt = 0;
                     int want = 1000 / fps;
-                    int nframes = 0;
                     // Recording also ends on its own after ten minutes of wall time, counted from
                     // the stopwatch start and including paused time.
                     while (!stop && sw.Elapsed.TotalMinutes < 10)
@@ -191,8 +189,8 @@ namespace SyroVia
                         last = now;
                         // The first frame has no previous capture to measure from, so it gets the
                         // nominal interval; at 10 fps that is 1000 / 10 / 10 = 10 hundredths.
-                        gif.Add(idx, nframes == 0 ? want / 10 : delay);
-                        nframes++; Frames = nframes; Bytes = fs.Position; Elapsed = sw.Elapsed;
+                        gif.Add(idx, Frames == 0 ? want / 10 : delay);
+                        Frames++; Bytes = fs.Position; Elapsed = sw.Elapsed;
                         due += want;
                         // When capture falls behind by more than a whole interval, the schedule
                         // restarts from now instead of firing back-to-back frames to catch up.
@@ -273,7 +271,7 @@ namespace SyroVia
             var open = new Button { Text = "📂 フォルダで見る", AutoSize = true, FlatStyle = FlatStyle.Flat };
             open.Click += (s, e) => { if (lastFile != null) Process.Start("explorer.exe", "/select,\"" + lastFile + "\""); };
             var copy = new Button { Text = "📋 ファイルをコピー（貼り付けで送れる）", AutoSize = true, FlatStyle = FlatStyle.Flat };
-            copy.Click += (s, e) => { if (lastFile == null) return; var sc = new StringCollection { lastFile }; Clipboard.SetFileDropList(sc); info.Text = "コピーしました。チャットやメールに貼り付けると、GIF を送れます"; };
+            copy.Click += (s, e) => { if (lastFile == null) return; Clipboard.SetFileDropList(new StringCollection { lastFile }); info.Text = "コピーしました。チャットやメールに貼り付けると、GIF を送れます"; };
             var del = new Button { Text = "🗑 消す", AutoSize = true, FlatStyle = FlatStyle.Flat };
             del.Click += (s, e) =>
             {
@@ -291,7 +289,6 @@ namespace SyroVia
             {
                 if (rec != null) rf.Info.Text = (rec.Paused ? "⏸ " : "● ") + rec.Elapsed.ToString("m\\:ss") + "　" + rec.Frames + "コマ　" + SizeText(rec.Bytes);
             };
-            rf = null;
         }
 
         public void HotKey()
@@ -385,7 +382,7 @@ namespace SyroVia
         {
             // Passing -1 for both sizes asks Windows to trim the working set, releasing pages the
             // recording buffers and bitmaps left behind after a collection.
-            try { GC.Collect(); Native.SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1)); } catch { }
+            try { GC.Collect(); Native.SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, (IntPtr)(-1), (IntPtr)(-1)); } catch { }
         }
 
         [STAThread]
