@@ -57,7 +57,7 @@ namespace SyroVia
                     e.Graphics.DrawString("録画したい所をドラッグ（Esc でやめる）", f, Brushes.White, 24f, 24f);
                 if (sel.Width > 0)
                 {
-                    using (var p = new Pen(Color.FromArgb(245, 158, 11), 3)) e.Graphics.DrawRectangle(p, sel);
+                    using (var p = new Pen(MainForm.Amber, 3)) e.Graphics.DrawRectangle(p, sel);
                     using (var f = new Font("Consolas", 11))
                         e.Graphics.DrawString(sel.Width + " × " + sel.Height, f, Brushes.White, sel.X, Math.Max(0, sel.Y - 20));
                 }
@@ -71,7 +71,7 @@ namespace SyroVia
         private const int M = 4;
         private readonly Rectangle r;
         public Label Info = new Label { AutoSize = true, ForeColor = Color.White, Font = new Font("Yu Gothic UI", 10, FontStyle.Bold), Margin = new Padding(6, 6, 6, 0) };
-        public Button Stop = new Button { Text = "■ 止めて保存（Ctrl+Alt+G）", AutoSize = true, BackColor = Color.FromArgb(245, 158, 11), FlatStyle = FlatStyle.Flat };
+        public Button Stop = new Button { Text = "■ 止めて保存（Ctrl+Alt+G）", AutoSize = true, BackColor = MainForm.Amber, FlatStyle = FlatStyle.Flat };
         public Button Pause = new Button { Text = "⏸ 一時停止", AutoSize = true, FlatStyle = FlatStyle.Flat, ForeColor = Color.White };
         public RecForm(Rectangle area)
         {
@@ -92,7 +92,7 @@ namespace SyroVia
             Controls.Add(bar);
             Paint += (s, e) =>
             {
-                using (var b = new SolidBrush(Color.FromArgb(245, 158, 11)))
+                using (var b = new SolidBrush(MainForm.Amber))
                 {
                     e.Graphics.FillRectangle(b, 0, 0, Width, M);
                     e.Graphics.FillRectangle(b, 0, 0, M, r.Height + M * 2);
@@ -233,7 +233,7 @@ namespace SyroVia
     {
         private const int WM_HOTKEY = 0x0312;
         private const uint MOD_ALT = 0x0001, MOD_CONTROL = 0x0002, MOD_NOREPEAT = 0x4000;
-        private static readonly Color Amber = Color.FromArgb(245, 158, 11);
+        internal static readonly Color Amber = Color.FromArgb(245, 158, 11);
         private static readonly Color Paper = Color.FromArgb(255, 251, 240);
         private static readonly Color Ink = Color.FromArgb(18, 18, 18);
         public static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "ネコGIF");
